@@ -5,6 +5,7 @@ using Dalrilor.Devices.iOS;
 using Dalrilor.Devices.iOS.Managed;
 using Dalrilor.Devices.iOS.XcuiTest;
 using Dalrilor.iOS.Instruments.Managed;
+using MobileImageMounter = Dalrilor.iOS.Instruments.Managed.MobileImageMounter;
 using Dalrilor.Primitives;
 using Dalrilor.Utilities;
 using System;

@@ -13,6 +13,7 @@ using Dalrilor.Primitives;
 using Dalrilor.Utilities;
 using Dalrilor.Vnc.iOS;
 using Dalrilor.WebDriverAgent;
+using Resources = Dalrilor.WebDriverAgent.Resources;
 using RemoteViewing.Vnc;
 using System;
 using System.CommandLine;
