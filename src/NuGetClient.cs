@@ -31,9 +31,8 @@ namespace XcuitRunner
 
         public virtual async Task<IEnumerable<string>> GetAvailableVersions(string packageName)
         {
-            // Package names go into the URL unchanged; the flat container index lists ids in
-            // lowercase.
-            var packageInformationResponse = await this.httpClient.GetStringAsync($"https://api.nuget.org/v3-flatcontainer/{packageName}/index.json").ConfigureAwait(false);
+            // The flat container index only answers lower-case package ids.
+            var packageInformationResponse = await this.httpClient.GetStringAsync($"{GetServerUrl("https://api.nuget.org")}/v3-flatcontainer/{packageName.ToLowerInvariant()}/index.json").ConfigureAwait(false);
             var packageInformation = JObject.Parse(packageInformationResponse);
             JArray versions = (JArray)packageInformation["versions"];
 
@@ -56,7 +55,16 @@ namespace XcuitRunner
 
             // The v2 endpoint returns the .nupkg content; the caller owns and must dispose the
             // stream.
-            return httpClient.GetStreamAsync($"https://www.nuget.org/api/v2/package/{packageName}/{packageVersion}");
+            return httpClient.GetStreamAsync($"{GetServerUrl("https://www.nuget.org")}/api/v2/package/{packageName}/{packageVersion}");
+        }
+
+        /// <summary>
+        /// The NUGET_SERVER_URL environment variable, when set, sends both requests to that server
+        /// under the same paths.
+        /// </summary>
+        private static string GetServerUrl(string defaultServerUrl)
+        {
+            return Environment.GetEnvironmentVariable("NUGET_SERVER_URL")?.TrimEnd('/') ?? defaultServerUrl;
         }
     }
 }

@@ -202,6 +202,7 @@ namespace XcuitRunner
             // connection and the VNC and framebuffer services built on it.
             services.AddScoped<IWebDriverAgentClient, MuxerWebDriverAgentClient>();
             services.AddSingleton<IFileSystem>(fileSystem);
+            services.AddSingleton(new NuGetClient(new System.Net.Http.HttpClient()));
 
             FileInfo license = null;
 

@@ -12,6 +12,18 @@ using Xunit;
 
 namespace XcuitRunner.Tests
 {
+    internal static class TestSetup
+    {
+        /// <summary>
+        /// Telemetry goes to a closed port on this machine, never off it.
+        /// </summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Initialize()
+        {
+            Environment.SetEnvironmentVariable("APPLICATIONINSIGHTS_CONNECTION_STRING", "InstrumentationKey=00000000-0000-0000-0000-000000000000;IngestionEndpoint=http://127.0.0.1:9/");
+        }
+    }
+
     /// <summary>
     /// Runs the program as Main joins it, under a chosen process name, with a test console.
     /// </summary>

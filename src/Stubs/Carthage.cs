@@ -101,9 +101,8 @@ namespace XcuitRunner.Stubs
                 // Both paths are relative, so they resolve against the current directory shown in
                 // the message above.
                 fileSystem.Directory.CreateDirectory("Carthage");
-                // Copy does not overwrite, so a second bootstrap in the same directory throws once
-                // Carthage/Cartfile.resolved exists.
-                fileSystem.File.Copy("Cartfile.resolved", Path.Combine("Carthage", "Cartfile.resolved"));
+                // Copy overwrites, so a second bootstrap in the same directory replaces the copy.
+                fileSystem.File.Copy("Cartfile.resolved", Path.Combine("Carthage", "Cartfile.resolved"), true);
             }
             catch (UnauthorizedAccessException ex)
             {

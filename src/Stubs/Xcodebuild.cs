@@ -149,9 +149,8 @@ namespace XcuitRunner.Stubs
             {
                 console.Out.WriteLine("This xcodebuild stub does not implement clean (as there is nothing to clean)");
                 console.Out.WriteLine("Silently ignoring the clean command...");
-                // Returns -1 even though clean is described as ignored, so scripts see a non-zero
-                // exit.
-                return -1;
+                // Clean is ignored and succeeds, so scripts that clean first go on.
+                return 0;
             }
             else if (arguments.BuildForTesting && arguments.TestWithoutBuilding)
             {
@@ -227,11 +226,11 @@ namespace XcuitRunner.Stubs
                 };
 
                 ExitCode resultCode = ExitCode.Success;
-                // A missing profile path is only reported and does not change resultCode by
-                // itself. It stops the run only if the password check also fails.
+                // A missing profile path stops the run, like the missing password and disk image.
                 if (options.DeveloperProfilePath == null)
                 {
                     console.Error.WriteLine($"The path to the developer profile is missing. Please set the DEVELOPER_PROFILE_PATH environment variable, or save your developer profile at {Path.Combine(CommonOptions.GetConfigurationDirectory(), "dalrilor.developerprofile")}.");
+                    resultCode = ExitCode.NotSupported;
                 }
 
                 if (string.IsNullOrEmpty(options.DeveloperProfilePassword))
