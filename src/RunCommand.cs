@@ -182,6 +182,7 @@ namespace XcuitRunner
             bool restartSpringboard,
             IHost host,
             IConsole console,
+            System.CommandLine.Invocation.InvocationContext context,
             CancellationToken cancellationToken);
 
         /// <summary>
@@ -216,8 +217,13 @@ namespace XcuitRunner
             bool restartSpringboard,
             IHost host,
             IConsole console,
+            System.CommandLine.Invocation.InvocationContext context,
             CancellationToken cancellationToken)
         {
+            // Re-read by alias: the binder also gives testBundle and developerProfile the values of
+            // --testBundleId, --testBundlePlugin and --developerProfilePassword, whose names they begin.
+            testBundle = (string)context.ParseResult.ValueForOption("--testBundle");
+            developerProfile = (FileInfo)context.ParseResult.ValueForOption("--developerProfile");
             IFileSystem fileSystem = host.Services.GetRequiredService<IFileSystem>();
             var packageFactory = host.Services.GetRequiredService<IpaPackageFactory>();
 
