@@ -1,6 +1,7 @@
 // Stand-in for the Dalrilor zip helpers, on top of System.IO.Compression.
 using System;
 using System.IO;
+using System.IO.Compression;
 
 namespace Dalrilor.Common.Zip
 {
@@ -11,33 +12,50 @@ namespace Dalrilor.Common.Zip
 
     public static class ZipArchiveFactory
     {
+        /// <summary>
+        /// Tells whether a seekable stream holds a zip archive, and rewinds it.
+        /// </summary>
         public static bool IsValid(Stream stream)
         {
-            throw new NotImplementedException("Dalrilor.Common.Zip: ZipArchiveFactory.IsValid");
+            long position = stream.Position;
+            try
+            {
+                using (new ZipArchive(stream, ZipArchiveMode.Read, true))
+                {
+                    return true;
+                }
+            }
+            catch (InvalidDataException)
+            {
+                return false;
+            }
+            finally
+            {
+                stream.Position = position;
+            }
         }
     }
 
     public class SlimZipArchive : IDisposable
     {
+        private readonly ZipArchive archive;
+
         public SlimZipArchive(Stream stream, bool readOnly, bool leaveOpen)
         {
-            throw new NotImplementedException("Dalrilor.Common.Zip: SlimZipArchive");
+            this.archive = new ZipArchive(stream, readOnly ? ZipArchiveMode.Read : ZipArchiveMode.Update, leaveOpen);
         }
 
         public SlimZipArchive Archive => this;
 
-        public long GetSize(string entryName)
-        {
-            throw new NotImplementedException("Dalrilor.Common.Zip: SlimZipArchive.GetSize");
-        }
+        /// <summary>
+        /// Returns the uncompressed size of an entry.
+        /// </summary>
+        public long GetSize(string entryName) => this.GetEntry(entryName).Length;
 
-        public Stream GetEntryStream(string entryName, EntryOpenOptions options)
-        {
-            throw new NotImplementedException("Dalrilor.Common.Zip: SlimZipArchive.GetEntryStream");
-        }
+        public Stream GetEntryStream(string entryName, EntryOpenOptions options) => this.GetEntry(entryName).Open();
 
-        public void Dispose()
-        {
-        }
+        public void Dispose() => this.archive.Dispose();
+
+        private ZipArchiveEntry GetEntry(string entryName) => this.archive.GetEntry(entryName) ?? throw new FileNotFoundException($"The archive holds no entry '{entryName}'.", entryName);
     }
 }

@@ -60,9 +60,14 @@ namespace Dalrilor.Devices.iOS.XcuiTest
 
         public IIpaPackage Package { get; }
 
+        /// <summary>
+        /// Reads the Xcode build (DTXcodeBuild) of the app's Frameworks/XCTest.framework.
+        /// </summary>
         public XCTestFramework GetXCTestFramework()
         {
-            throw new NotImplementedException("XcuiTestBundle.GetXCTestFramework");
+            Stream stream = this.Package.OpenFile("Frameworks/XCTest.framework/Info.plist") ?? throw new InvalidDataException("The package holds no Frameworks/XCTest.framework.");
+            var properties = new Dalrilor.iOS.Common.CoreFoundationPropertyList(stream, false);
+            return new XCTestFramework { XcodeVersion = AppleVersion.Parse(properties.GetString("DTXcodeBuild")) };
         }
     }
 

@@ -7,6 +7,7 @@ using System.Security.Cryptography.X509Certificates;
 using Dalrilor.Common.Licensing;
 using Dalrilor.iOS.Common;
 using Dalrilor.Primitives;
+using Claunia.PropertyList;
 
 namespace Dalrilor.iOS.Apps
 {
@@ -17,20 +18,38 @@ namespace Dalrilor.iOS.Apps
         string ApplicationIdentifier { get; }
     }
 
+    /// <summary>
+    /// An entitlements property list; an empty stream means no entitlements.
+    /// </summary>
     public class Entitlements : IEntitlements
     {
         public Entitlements(Stream stream)
+            : this(CoreFoundationPropertyList.ReadDictionary(stream))
         {
-            throw new NotImplementedException("Dalrilor.iOS.Apps: Entitlements");
         }
 
-        public bool? GetTaskAllow { get; }
+        internal Entitlements(NSDictionary dictionary)
+        {
+            this.Dictionary = dictionary ?? new NSDictionary();
+        }
 
-        public string ApplicationIdentifier { get; }
+        /// <summary>
+        /// Gets every entitlement, as read.
+        /// </summary>
+        public NSDictionary Dictionary { get; }
+
+        public bool? GetTaskAllow => (this.Dictionary.ObjectForKey("get-task-allow") as NSNumber)?.ToBool();
+
+        public string ApplicationIdentifier => (this.Dictionary.ObjectForKey("application-identifier") as NSString)?.Content;
     }
 
     public interface IPluginBundle
     {
+        /// <summary>
+        /// Gets the name of the bundle's folder in PlugIns, e.g. Runner.xctest.
+        /// </summary>
+        string Name { get; }
+
         CoreFoundationPropertyList CoreFoundationProperties { get; }
     }
 
@@ -48,43 +67,34 @@ namespace Dalrilor.iOS.Apps
 
         byte[] GetEntitlements(LicenseInformation license);
 
+        /// <summary>
+        /// Gets the thumbprint of the certificate that signed the app (see IpaSigner), or null when
+        /// it carries no such signature.
+        /// </summary>
+        string SignerThumbprint { get; }
+
         Guid GetTestPackageBuild();
 
         void SetTestPackageBuild(Guid build);
+
+        /// <summary>
+        /// Opens a file of the app by its path inside the .app folder, or returns null when absent.
+        /// </summary>
+        Stream OpenFile(string path);
     }
 
     public static class IpaFactory
     {
-        public static IIpaPackage Open(Stream stream, bool parseMetadata)
-        {
-            throw new NotImplementedException("Dalrilor.iOS.Apps: IpaFactory.Open");
-        }
+        /// <summary>
+        /// Opens an .ipa from a stream that stays open; without parseMetadata, a writable stream is
+        /// opened for changes, which are written when the package is disposed.
+        /// </summary>
+        public static IIpaPackage Open(Stream stream, bool parseMetadata) => new IpaPackage(stream, !parseMetadata && stream.CanWrite, true);
     }
 
     public class IpaPackageFactory
     {
-        public virtual IIpaPackage Open(string path, bool parseMetadata)
-        {
-            throw new NotImplementedException("Dalrilor.iOS.Apps: IpaPackageFactory.Open");
-        }
-    }
-
-    public class CertificateSummary
-    {
-        public string CommonName { get; }
-
-        public string Name { get; }
-
-        public string Thumbprint { get; }
-
-        public DateTime NotAfter { get; }
-
-        public bool? Revoked { get; private set; }
-
-        public void CheckRevoked()
-        {
-            throw new NotImplementedException("Dalrilor.iOS.Apps: CertificateSummary.CheckRevoked");
-        }
+        public virtual IIpaPackage Open(string path, bool parseMetadata) => new IpaPackage(File.OpenRead(path), false, false);
     }
 
     public interface IProvisioningProfile
@@ -118,60 +128,6 @@ namespace Dalrilor.iOS.Apps
 
         X509Certificate2 GetIdentityByThumbprint(string thumbprint);
     }
-
-    public class DeveloperProfilePackageFactory
-    {
-        public virtual IDeveloperProfilePackage Open(Stream stream, string password)
-        {
-            throw new NotImplementedException("Dalrilor.iOS.Apps: DeveloperProfilePackageFactory.Open");
-        }
-
-        public virtual IDeveloperProfilePackage Open(string path, string password, bool readOnly)
-        {
-            throw new NotImplementedException("Dalrilor.iOS.Apps: DeveloperProfilePackageFactory.Open");
-        }
-    }
-}
-
-namespace Dalrilor.iOS.Common
-{
-    /// <summary>
-    /// The Core Foundation keys of a bundle's Info.plist.
-    /// </summary>
-    public class CoreFoundationPropertyList
-    {
-        public CoreFoundationPropertyList(Stream stream, bool leaveOpen)
-        {
-            throw new NotImplementedException("Dalrilor.iOS.Common: CoreFoundationPropertyList");
-        }
-
-        public string BundleIdentifier { get; }
-
-        public string BundleExecutable { get; }
-
-        public IList<string> BundleSupportedPlatforms { get; }
-    }
-}
-
-namespace Dalrilor.iOS.Mach
-{
-    public class MachObject
-    {
-        public CpuType CpuType { get; }
-
-        public byte[] GetEntitlements(LicenseInformation license)
-        {
-            throw new NotImplementedException("Dalrilor.iOS.Mach: MachObject.GetEntitlements");
-        }
-    }
-
-    public static class MachFatObject
-    {
-        public static void ApplyOnFirstMach(Stream stream, Action<CpuType, MachObject> action)
-        {
-            throw new NotImplementedException("Dalrilor.iOS.Mach: MachFatObject.ApplyOnFirstMach");
-        }
-    }
 }
 
 namespace Dalrilor.iOS
@@ -191,9 +147,19 @@ namespace Dalrilor.iOS
 
         public X509Certificate2 IntermediateCertificate { get; set; }
 
+        /// <summary>
+        /// Returns the issuer of the certificate when its chain finds one, else null.
+        /// </summary>
         public static X509Certificate2 GetIntermediateCertificate(X509Certificate2 certificate)
         {
-            throw new NotImplementedException("Dalrilor.iOS: CodeSignSettings.GetIntermediateCertificate");
+            using (var chain = new X509Chain())
+            {
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                chain.ChainPolicy.DisableCertificateDownloads = true;
+                chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
+                chain.Build(certificate);
+                return chain.ChainElements.Count > 1 ? chain.ChainElements[1].Certificate : null;
+            }
         }
     }
 }
