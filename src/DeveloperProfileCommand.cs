@@ -19,7 +19,7 @@ namespace XcuitRunner
             AddOption(CommonOptions.DeveloperProfile());
             AddOption(CommonOptions.DeveloperProfilePassword());
 
-            Handler = CommandHandler.Create<FileInfo, string, IConsole, IHost>(OnExecute);
+            Handler = CommandHandler.Create<System.CommandLine.Parsing.ParseResult, IConsole, IHost>((result, console, host) => OnExecute((FileInfo)result.ValueForOption("--developerProfile"), (string)result.ValueForOption("--developerProfilePassword"), console, host));
         }
 
         /// <summary>

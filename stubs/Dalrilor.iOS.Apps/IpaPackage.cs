@@ -86,7 +86,7 @@ namespace Dalrilor.iOS.Apps
         {
             string plugIns = this.AppPath + "PlugIns/";
             return this.archive.Entries
-                .Where(e => e.FullName.StartsWith(plugIns, StringComparison.Ordinal) && e.FullName.EndsWith(".xctest/Info.plist", StringComparison.Ordinal) && e.FullName.Count(c => c == '/') == 5)
+                .Where(e => e.FullName.StartsWith(plugIns, StringComparison.Ordinal) && e.FullName.EndsWith(".xctest/Info.plist", StringComparison.Ordinal) && e.FullName.Count(c => c == '/') == 4)
                 .Select(e => new PluginBundle(e.FullName.Split('/')[3], new CoreFoundationPropertyList(e.Open(), false)))
                 .ToList();
         }

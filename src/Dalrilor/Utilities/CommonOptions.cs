@@ -326,8 +326,8 @@ namespace Dalrilor.Utilities
 
         /// <summary>
         /// A password file is looked for next to the profile, e.g.
-        /// "/etc/dalrilor/dalrilor.developerprofile.password". The text is returned as read,
-        /// including any trailing newline.
+        /// "/etc/dalrilor/dalrilor.developerprofile.password". A password file's trailing newline
+        /// is not part of the password.
         /// </summary>
         public static string? ResolveDeveloperProfilePassword(IFileSystem fileSystem, IDictionary environment, string? developerProfilePassword, FileInfo? developerProfilePath)
         {
@@ -343,14 +343,14 @@ namespace Dalrilor.Utilities
 
             if (environment.Contains(DeveloperProfilePasswordPathEnvironmentVariable) && fileSystem.File.Exists((string)environment[DeveloperProfilePasswordPathEnvironmentVariable]))
             {
-                return fileSystem.File.ReadAllText((string)environment[DeveloperProfilePasswordPathEnvironmentVariable]);
+                return fileSystem.File.ReadAllText((string)environment[DeveloperProfilePasswordPathEnvironmentVariable]).TrimEnd('\r', '\n');
             }
 
             if (developerProfilePath != null)
             {
                 if (fileSystem.File.Exists($"{developerProfilePath}.password"))
                 {
-                    return fileSystem.File.ReadAllText($"{developerProfilePath}.password");
+                    return fileSystem.File.ReadAllText($"{developerProfilePath}.password").TrimEnd('\r', '\n');
                 }
             }
 
