@@ -53,13 +53,15 @@ namespace Dalrilor.iOS.Apps
                     chain.ChainPolicy.UrlRetrievalTimeout = TimeSpan.FromSeconds(1);
                     chain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
                     chain.Build(this.certificate);
-                    X509ChainStatusFlags flags = chain.ChainElements[0].ChainElementStatus.Aggregate(X509ChainStatusFlags.NoError, (all, s) => all | s.Status);
+                    X509ChainStatusFlags flags = chain.ChainStatus.Aggregate(X509ChainStatusFlags.NoError, (all, s) => all | s.Status);
                     if (flags.HasFlag(X509ChainStatusFlags.Revoked))
                     {
                         return true;
                     }
 
-                    return (flags & (X509ChainStatusFlags.RevocationStatusUnknown | X509ChainStatusFlags.OfflineRevocation)) != 0 ? null : false;
+                    // Without the issuer, or without an answer from its revocation service, the
+                    // chain cannot tell.
+                    return (flags & (X509ChainStatusFlags.RevocationStatusUnknown | X509ChainStatusFlags.OfflineRevocation | X509ChainStatusFlags.PartialChain)) != 0 ? null : false;
                 }
             });
         }
@@ -92,7 +94,10 @@ namespace Dalrilor.iOS.Apps
 
         public string AppIdName => this.GetString("AppIDName");
 
-        public DateTime ExpiriationDate => ((NSDate)this.plist["ExpirationDate"]).Date;
+        /// <summary>
+        /// Gets the expiry in local time, like a certificate's NotAfter.
+        /// </summary>
+        public DateTime ExpiriationDate => ((NSDate)this.plist["ExpirationDate"]).Date.ToLocalTime();
 
         public IEntitlements Entitlements => new Entitlements(this.plist.ObjectForKey("Entitlements") as NSDictionary);
 
