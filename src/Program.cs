@@ -49,7 +49,7 @@ namespace XcuitRunner
         /// </summary>
         public Task<int> Run(string[] args)
         {
-            // When the current process name is carthage, xcrun, xcode-select, xcodebuild or clang, we're not
+            // When the current process name is carthage, xcrun, xcode-select, xcodebuild, clang or ios-deploy, we're not
             // being called as XcuitRunner, but we've actually been symlinked to. Instead of running
             // the XcuitRunner command, we run the stub corresponding to the command name instead.
             //
@@ -66,6 +66,8 @@ namespace XcuitRunner
                     return Xcodebuild(args);
                 case "clang":
                     return Clang(args);
+                case "ios-deploy":
+                    return IosDeploy(args);
                 default:
                     // Any name not listed, including the tool's own name, falls through to the
                     // normal command line.
@@ -91,6 +93,8 @@ namespace XcuitRunner
                     return "xcodebuild stub";
                 case "clang":
                     return "clang stub";
+                case "ios-deploy":
+                    return "ios-deploy stub";
                 default:
                     return "Xcode UI Test Runner";
             }
@@ -133,6 +137,11 @@ namespace XcuitRunner
         {
             var clang = new Stubs.Clang();
             return clang.Run(args, this.console);
+        }
+
+        public virtual Task<int> IosDeploy(string[] args)
+        {
+            return Stubs.iOSDeploy.Run(args);
         }
 
         public Task<int> Xcuitrunner(string[] args, Action<CommandLineBuilder> configureBuilder = null)

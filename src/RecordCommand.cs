@@ -47,6 +47,7 @@ namespace XcuitRunner
             // UDID was passed.
             udid = this.Udid;
 
+            CommonOptions.ResolveDeveloperDiskDirectory(console, host.Services.GetRequiredService<IFileSystem>(), Environment.GetEnvironmentVariables(), developerDiskDir, out developerDiskDir);
             hasErrors |= !CommonOptions.ResolveLicense(console, host.Services.GetRequiredService<IFileSystem>(), Environment.GetEnvironmentVariables(), license, out FileInfo licensePath);
             // Any failed step ends the command here with -1, before the recorder is ever resolved.
             if (hasErrors)

@@ -66,7 +66,7 @@ namespace XcuitRunner
                     // The developer disk is mounted before the test manager service is opened, and
                     // the build version read here selects the protocol version for the recording
                     // client.
-                    await imageMounter.EnsureDeveloperDiskMounted(lockdown, options.DeveloperDiskDirectory.FullName, cancellationToken).ConfigureAwait(false);
+                    await imageMounter.EnsureDeveloperDiskMounted(lockdown, options.DeveloperDiskDirectory?.FullName, cancellationToken).ConfigureAwait(false);
                     buildVersion = await lockdown.GetBuildVersion(cancellationToken).ConfigureAwait(false);
                 }
 

@@ -204,6 +204,17 @@ namespace XcuitRunner.Stubs
                     {
                         this.InstallApp(udid, options.Bundle, options.Uninstall, licenseProvider, CancellationToken.None).GetAwaiter().GetResult();
                     }
+                    else if (options.UninstallOnly && !string.IsNullOrEmpty(options.BundleId))
+                    {
+                        using (var proxy = new ApplicationInstaller(this.managedContext, udid))
+                        {
+                            var installed = proxy.GetInstalledApp(options.BundleId, CancellationToken.None).GetAwaiter().GetResult();
+                            if (installed != null)
+                            {
+                                proxy.UninstallAsync(installed, CancellationToken.None).GetAwaiter().GetResult();
+                            }
+                        }
+                    }
                     else if (!options.UninstallOnly && options.JustLaunch)
                     {
                         List<string> arguments = new List<string>();
@@ -398,18 +409,14 @@ namespace XcuitRunner.Stubs
             {
                 devices = this.muxerDeviceClient.ListDevices(CancellationToken.None).GetAwaiter().GetResult().AsEnumerable();
 
-                // With no udid, -W is not applied and the first listed device is taken whatever
-                // its connection type.
-                if (!string.IsNullOrEmpty(udid))
-                {
-                    devices = devices.Where(d => d.Udid == udid && (!noWifi || d.ConnectionType == ConnectionType.USB));
-                }
+                // With no udid, the first listed device is taken; -W drops Wi-Fi devices either way.
+                devices = devices.Where(d => (string.IsNullOrEmpty(udid) || d.Udid == udid) && (!noWifi || d.ConnectionType == ConnectionType.USB));
 
                 result = devices.FirstOrDefault();
             }
             while (stopwatch.Elapsed < timeout && result == null);
 
-            // Lists the last poll's devices, filtered by udid when one was given.
+            // Lists the last poll's devices, filtered by udid when one was given and by -W.
             console.Out.WriteLine("Available devices:");
             console.Out.WriteLine(string.Join(System.Environment.NewLine, devices.Select(d => $"{d.Udid} is connected by {d.ConnectionType}")));
 

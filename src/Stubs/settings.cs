@@ -25,9 +25,10 @@ namespace XcuitRunner.Stubs
             this.BasePath = basePath;
             string fileName = Path.GetFileName(settingsPath);
 
-            // No JSON source is added, so every key reads null.
+            // The JSON file is optional: without it every key reads null.
             IConfigurationRoot configRoot = new ConfigurationBuilder()
                 .SetBasePath(basePath)
+                .AddJsonFile(fileName, optional: true)
                 .Build();
 
             this.config = configRoot.GetSection("iosdeploy");
