@@ -11,12 +11,11 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Claunia.PropertyList;
 using Dalrilor.Devices.iOS.Managed;
 using Dalrilor.iOS.Apps;
+using Dalrilor.iOS.Common;
 
 namespace Dalrilor.Devices.iOS
 {
@@ -231,45 +230,24 @@ namespace Dalrilor.iOS.Instruments.Managed.InstallationProxy
         private static DeviceApp ReadPackage(string path)
         {
             using (Stream stream = Directory.Exists(path) ? ZipAppFolder(path) : File.OpenRead(path))
+            using (IIpaPackage package = IpaFactory.Open(stream, true))
+            using (var entitlementsStream = new MemoryStream(package.GetEntitlements(null) ?? Array.Empty<byte>()))
             {
-                var app = new DeviceApp { Path = Path.GetFullPath(path) };
-                using (var zip = new ZipArchive(stream, ZipArchiveMode.Read, true))
+                CoreFoundationPropertyList info = package.CoreFoundationProperties;
+                var entitlements = new Entitlements(entitlementsStream);
+                Guid build = package.GetTestPackageBuild();
+                return new DeviceApp
                 {
-                    var infoPlist = zip.Entries.FirstOrDefault(e => Regex.IsMatch(e.FullName, "^Payload/[^/]+\\.app/Info\\.plist$"))
-                        ?? throw new InvalidDataException($"{path} is not a valid iOS application package: it has no Info.plist.");
-                    using (var infoStream = infoPlist.Open())
-                    using (var buffer = new MemoryStream())
-                    {
-                        infoStream.CopyTo(buffer);
-                        var info = (NSDictionary)PropertyListParser.Parse(buffer.ToArray());
-                        app.SDKBuild = info.ObjectForKey("DTSDKBuild")?.ToString();
-                    }
-
-                    app.PlugIns = zip.Entries
-                        .Select(e => Regex.Match(e.FullName, "^Payload/[^/]+\\.app/PlugIns/([^/]+\\.xctest)/"))
-                        .Where(m => m.Success)
-                        .Select(m => m.Groups[1].Value)
-                        .Distinct()
-                        .ToList();
-                }
-
-                stream.Position = 0;
-                using (IIpaPackage package = IpaFactory.Open(stream, true))
-                {
-                    app.BundleIdentifier = package.AppId;
-                    app.BundleExecutable = package.CoreFoundationProperties.BundleExecutable;
-                    Guid build = package.GetTestPackageBuild();
-                    app.TestPackageBuild = build == Guid.Empty ? (Guid?)null : build;
-                    byte[] entitlementsData = package.GetEntitlements(null);
-                    if (entitlementsData != null && entitlementsData.Length > 0)
-                    {
-                        var entitlements = new Entitlements(new MemoryStream(entitlementsData));
-                        app.ApplicationIdentifier = entitlements.ApplicationIdentifier;
-                        app.GetTaskAllow = entitlements.GetTaskAllow;
-                    }
-                }
-
-                return app;
+                    BundleIdentifier = info.BundleIdentifier,
+                    BundleExecutable = info.BundleExecutable,
+                    Path = Path.GetFullPath(path),
+                    SDKBuild = info.SdkBuild,
+                    TestPackageBuild = build == Guid.Empty ? (Guid?)null : build,
+                    ApplicationIdentifier = entitlements.ApplicationIdentifier,
+                    GetTaskAllow = entitlements.GetTaskAllow,
+                    SignedBy = package.SignerThumbprint,
+                    PlugIns = package.GetPluginBundles().Select(p => p.Name).ToList(),
+                };
             }
         }
 
