@@ -104,7 +104,7 @@ namespace XcuitRunner
             // devices run at once under one license.
             if (!LicenseToken.Acquire(license, out IDisposable licenseToken))
             {
-                console.Error.WriteLine($"Could not acquire a license token for {license.Current.MachineId}. Your license allows {license.Current.MaximumNumberOfConcurrentDevices} concurrent devices");
+                console.Error.WriteLine($"Could not acquire a license token for {license.Current?.MachineId ?? ComputerId.CalculateComputerId()}. Your license allows {license.Current?.MaximumNumberOfConcurrentDevices ?? 1} concurrent devices");
                 return ExitCode.LicenseInvalid;
             }
 
