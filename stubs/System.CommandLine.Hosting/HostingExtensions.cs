@@ -2,6 +2,8 @@
 // UseHost builds a plain generic host around each invocation and makes it bindable in handlers.
 using System.CommandLine.Builder;
 using System.CommandLine.Invocation;
+using System.Threading;
+using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -15,7 +17,7 @@ namespace System.CommandLine.Hosting
             {
                 var hostBuilder = new HostBuilder();
                 hostBuilder.Properties[typeof(InvocationContext)] = context;
-                hostBuilder.ConfigureServices(services => services.AddSingleton(context.Console));
+                hostBuilder.ConfigureServices(services => services.AddSingleton(context.Console).AddSingleton<IHostLifetime, InvocationLifetime>());
                 configureHost?.Invoke(hostBuilder);
 
                 using (IHost host = hostBuilder.Build())
@@ -32,6 +34,17 @@ namespace System.CommandLine.Hosting
                     }
                 }
             });
+        }
+
+        /// <summary>
+        /// The invocation owns the process: unlike the console lifetime, this one leaves CTRL-C and
+        /// SIGTERM to the program.
+        /// </summary>
+        private sealed class InvocationLifetime : IHostLifetime
+        {
+            public Task WaitForStartAsync(CancellationToken cancellationToken) => Task.CompletedTask;
+
+            public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
         }
     }
 }
