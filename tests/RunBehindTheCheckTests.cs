@@ -76,6 +76,33 @@ namespace XcuitRunner.Tests
         }
 
         [Fact]
+        public async Task TheBuiltInWebDriverAgentIsForwardedAfterSpringBoardRestarts()
+        {
+            TestPackages.WriteDeveloperProfile("wda.developerprofile", TestPackages.Password, new TestProvisioning("WDA", TestPackages.TeamId + ".com.facebook.*"));
+            StandInDevices.Update(DeviceFolder.Udid, s =>
+            {
+                s.Apps.Add(new DeviceApp { BundleIdentifier = "com.example.Mail" });
+                s.Processes.Add(new DeviceProcess { Pid = 1, BundleIdentifier = "com.apple.springboard" });
+                s.Processes.Add(new DeviceProcess { Pid = 2, BundleIdentifier = "com.example.Mail" });
+            });
+            ProgramOptions options = this.Options();
+            options.Resign = true;
+            options.DeveloperProfilePath = new FileInfo("wda.developerprofile");
+            options.DeveloperProfilePassword = TestPackages.Password;
+            options.ShouldForward = true;
+            options.ForwardPort = 18100 + (Environment.ProcessId % 1000);
+            options.RestartSpringboard = true;
+            options.WaitForExit = false;
+
+            Assert.Equal(ExitCode.Success, await Task.Run(() => this.RunBehindTheCheck(options)));
+
+            Assert.Matches($"The WebDriverAgent session is ready at http://127.0.0.1:{options.ForwardPort}/session/[0-9A-F-]{{36}}", this.console.Out.ToString());
+            DeviceState after = StandInDevices.Load(DeviceFolder.Udid);
+            Assert.True(after.Processes.Single().Background);
+            Assert.Equal("com.example.Mail", after.Processes.Single().BundleIdentifier);
+        }
+
+        [Fact]
         public async Task ATestBundleIsResignedInstalledAndLaunchedWithItsValues()
         {
             TestPackages.WriteDeveloperProfile("dev.developerprofile", TestPackages.Password, new TestProvisioning("All"));
