@@ -15,6 +15,9 @@ namespace XcuitRunner.Tests
                 Assert.Contains("  " + command + " ", help);
             }
 
+            var (_, runHelp, _) = await TestProgram.RunAsync("xcuitrunner", "run", "--help");
+            Assert.Contains("-t, --testBundle <path>", runHelp);
+
             var (exitCode, output, error) = await TestProgram.RunAsync("xcuitrunner", "developerProfile");
             Assert.Equal(-1, exitCode);
             Assert.StartsWith("Dalrilor Xcode UI Test Runner, version 2.0.37+", output);
