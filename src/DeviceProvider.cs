@@ -83,20 +83,25 @@ namespace XcuitRunner
         }
 
         /// <summary>
-        /// Only WebDriverAgent listens on the device: on port 8100, and 9100 for its MJPEG stream,
-        /// while its test runner is running.
+        /// Tells whether a connection to the device port can be made.
         /// </summary>
         public async Task<bool> IsPortOpen(string udid, int devicePort, CancellationToken cancellationToken)
         {
-            if (devicePort != WebDriverAgentInstaller.WebDriverAgentPort && devicePort != 9100)
+            using (IMuxerDeviceClient muxer = this.ManagedContext.CreateMuxerDeviceClient())
             {
-                return false;
-            }
-
-            using (InstrumentsClient instruments = await this.ManagedContext.ConnectToInstruments(udid, cancellationToken).ConfigureAwait(false))
-            {
-                await instruments.Connect(cancellationToken).ConfigureAwait(false);
-                return (await instruments.GetRunningProcesses(cancellationToken).ConfigureAwait(false)).Any(p => p.BundleIdentifier?.Contains("WebDriverAgent") == true);
+                MuxerDevice device = await muxer.GetDevice(udid, cancellationToken).ConfigureAwait(false)
+                    ?? throw new MuxerException($"The device {udid} is not connected.");
+                try
+                {
+                    using (await muxer.Connect(device, devicePort, cancellationToken).ConfigureAwait(false))
+                    {
+                        return true;
+                    }
+                }
+                catch (MuxerException)
+                {
+                    return false;
+                }
             }
         }
 

@@ -260,6 +260,8 @@ namespace XcuitRunner.Tests
 
             public Task<Stream> Connect(MuxerDevice device, string serviceName, CancellationToken cancellationToken) => throw new NotSupportedException();
 
+            public Task<Stream> Connect(MuxerDevice device, int port, CancellationToken cancellationToken) => throw new NotSupportedException();
+
             public void Dispose()
             {
             }

@@ -65,6 +65,8 @@ namespace Dalrilor.Devices.iOS.Managed
         Task Listen(Func<MuxerMessage, MuxerListenAction> attached, Func<MuxerMessage, MuxerListenAction> detached, Func<MuxerMessage, MuxerListenAction> paired, CancellationToken cancellationToken);
 
         Task<Stream> Connect(MuxerDevice device, string serviceName, CancellationToken cancellationToken);
+
+        Task<Stream> Connect(MuxerDevice device, int port, CancellationToken cancellationToken);
     }
 
     public class MuxerDeviceClient : IMuxerDeviceClient
@@ -136,6 +138,20 @@ namespace Dalrilor.Devices.iOS.Managed
             _ = device ?? throw new ArgumentNullException(nameof(device));
             StandInDevices.Load(device.Udid);
             return Task.FromResult<Stream>(new DeviceServiceStream(device.Udid, serviceName));
+        }
+
+        /// <summary>
+        /// Connects to a TCP port on the device; fails when nothing listens there.
+        /// </summary>
+        public Task<Stream> Connect(MuxerDevice device, int port, CancellationToken cancellationToken)
+        {
+            _ = device ?? throw new ArgumentNullException(nameof(device));
+            if (!StandInDevices.Load(device.Udid).IsListening(port))
+            {
+                throw new MuxerException($"Nothing listens on port {port} of the device {device.Udid}.");
+            }
+
+            return Task.FromResult<Stream>(new DeviceServiceStream(device.Udid, port.ToString(System.Globalization.CultureInfo.InvariantCulture)));
         }
 
         public void Dispose()

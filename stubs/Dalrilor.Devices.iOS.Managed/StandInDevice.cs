@@ -53,6 +53,23 @@ namespace Dalrilor.Devices.iOS.Managed
         public bool DriverInstalled { get; set; }
 
         public int NextProcessId { get; set; } = 1000;
+
+        /// <summary>
+        /// Gets the running WebDriverAgent runner, or null.
+        /// </summary>
+        [JsonIgnore]
+        public DeviceProcess WebDriverAgentRunner => this.Processes.FirstOrDefault(p => IsWebDriverAgent(p.BundleIdentifier));
+
+        /// <summary>
+        /// A WebDriverAgent runner is a test runner whose bundle identifier contains WebDriverAgent.
+        /// </summary>
+        public static bool IsWebDriverAgent(string bundleIdentifier) => bundleIdentifier?.Contains("WebDriverAgent") == true;
+
+        /// <summary>
+        /// Only WebDriverAgent listens on the device: on port 8100, and 9100 for its MJPEG stream,
+        /// while its runner runs.
+        /// </summary>
+        public bool IsListening(int port) => (port == 8100 || port == 9100) && this.WebDriverAgentRunner != null;
     }
 
     public class DeviceApp

@@ -60,7 +60,7 @@ namespace Dalrilor.Devices.iOS.XcuiTest
                 Name = app.BundleExecutable,
                 Environment = new Dictionary<string, object>(customEnvironment ?? new Dictionary<string, object>()),
                 Configuration = new Dictionary<string, object>(customConfiguration ?? new Dictionary<string, object>()) { ["ModuleName"] = moduleName },
-                SessionId = testBundleIdentifier.Contains("WebDriverAgent") ? Guid.NewGuid().ToString("D").ToUpperInvariant() : null,
+                SessionId = DeviceState.IsWebDriverAgent(testBundleIdentifier) ? Guid.NewGuid().ToString("D").ToUpperInvariant() : null,
             };
             StandInDevices.Update(udid, state =>
             {

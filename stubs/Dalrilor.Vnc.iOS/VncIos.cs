@@ -69,7 +69,7 @@ namespace Dalrilor.Vnc.iOS
         public async Task<string> GetSessionId(CancellationToken cancellationToken)
         {
             DeviceState device = await this.GetDevice(cancellationToken).ConfigureAwait(false);
-            return WebDriverAgentDevices.Runner(device).SessionId;
+            return device.WebDriverAgentRunner.SessionId;
         }
 
         public Task Tap(int x, int y, CancellationToken cancellationToken) => this.Send(new DeviceInput { Type = "tap", X = x, Y = y }, cancellationToken);
@@ -82,7 +82,7 @@ namespace Dalrilor.Vnc.iOS
             this.logger.LogDebug("Sending a {type} to {udid}", input.Type, device.Udid);
             StandInDevices.Update(device.Udid, state =>
             {
-                _ = WebDriverAgentDevices.Runner(state) ?? throw new IOException($"The WebDriverAgent on {device.Udid} stopped listening on port 8100.");
+                _ = state.WebDriverAgentRunner ?? throw new IOException($"The WebDriverAgent on {device.Udid} stopped listening on port 8100.");
                 input.Time = DateTimeOffset.Now;
                 state.Inputs.Add(input);
             });
@@ -100,8 +100,6 @@ namespace Dalrilor.Vnc.iOS
     /// </summary>
     internal static class WebDriverAgentDevices
     {
-        public static DeviceProcess Runner(DeviceState state) => state.Processes.FirstOrDefault(p => p.BundleIdentifier?.Contains("WebDriverAgent") == true);
-
         /// <summary>
         /// Returns the named device (or, with no name, the one device) that runs a runner, or null.
         /// </summary>
@@ -111,7 +109,7 @@ namespace Dalrilor.Vnc.iOS
             {
                 var devices = (await muxer.ListDevices(cancellationToken).ConfigureAwait(false))
                     .Select(d => StandInDevices.TryLoad(d.Udid))
-                    .Where(d => d != null && Runner(d) != null)
+                    .Where(d => d != null && d.WebDriverAgentRunner != null)
                     .Where(d => string.IsNullOrEmpty(configuration.DeviceName) || d.DeviceName == configuration.DeviceName)
                     .ToList();
                 if (devices.Count > 1 && string.IsNullOrEmpty(configuration.DeviceName))
@@ -215,7 +213,7 @@ namespace Dalrilor.Vnc.iOS
         private bool Receive()
         {
             DeviceState state = StandInDevices.IsRunning ? StandInDevices.TryLoad(this.udid) : null;
-            if (state == null || WebDriverAgentDevices.Runner(state) == null)
+            if (state == null || state.WebDriverAgentRunner == null)
             {
                 return false;
             }
