@@ -112,9 +112,7 @@ namespace Dalrilor.Devices.iOS.Instruments
                     throw new InvalidOperationException($"The app {app.CFBundleIdentifier} is not installed on the device {this.Udid}.");
                 }
 
-                state.Processes.RemoveAll(p => p.BundleIdentifier == app.CFBundleIdentifier);
-                pid = state.NextProcessId++;
-                state.Processes.Add(new DeviceProcess { Pid = pid, BundleIdentifier = app.CFBundleIdentifier, Name = app.CFBundleExecutable, Arguments = (arguments ?? Enumerable.Empty<string>()).ToList() });
+                pid = state.Start(new DeviceProcess { BundleIdentifier = app.CFBundleIdentifier, Name = app.CFBundleExecutable, Arguments = (arguments ?? Enumerable.Empty<string>()).ToList() }).Pid;
             });
             return Task.FromResult(pid);
         }

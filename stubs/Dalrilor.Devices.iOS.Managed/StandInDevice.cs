@@ -70,6 +70,17 @@ namespace Dalrilor.Devices.iOS.Managed
         /// while its runner runs.
         /// </summary>
         public bool IsListening(int port) => (port == 8100 || port == 9100) && this.WebDriverAgentRunner != null;
+
+        /// <summary>
+        /// Starts a process in place of any process of the same app, with the next process id.
+        /// </summary>
+        public DeviceProcess Start(DeviceProcess process)
+        {
+            this.Processes.RemoveAll(p => p.BundleIdentifier == process.BundleIdentifier);
+            process.Pid = this.NextProcessId++;
+            this.Processes.Add(process);
+            return process;
+        }
     }
 
     public class DeviceApp

@@ -62,12 +62,7 @@ namespace Dalrilor.Devices.iOS.XcuiTest
                 Configuration = new Dictionary<string, object>(customConfiguration ?? new Dictionary<string, object>()) { ["ModuleName"] = moduleName },
                 SessionId = DeviceState.IsWebDriverAgent(testBundleIdentifier) ? Guid.NewGuid().ToString("D").ToUpperInvariant() : null,
             };
-            StandInDevices.Update(udid, state =>
-            {
-                state.Processes.RemoveAll(p => p.BundleIdentifier == testBundleIdentifier);
-                process.Pid = state.NextProcessId++;
-                state.Processes.Add(process);
-            });
+            StandInDevices.Update(udid, state => state.Start(process));
             this.OutputReceived?.Invoke(this, new OutputReceivedEventArgs($"Running {moduleName} from {testBundleIdentifier} as process {process.Pid}\n"));
 
             if (sendAppsToBackground != null)
