@@ -16,12 +16,28 @@ namespace XcuitRunner.Tests
             folder.AddDevice();
             string ipa = Path.Combine(folder.Path, "app.ipa");
             TestPackages.WriteIpa(ipa, App, new[] { "iPhoneOS" }, new[] { (0x0100000cu, 0u) });
+            string settings = Path.Combine(AppContext.BaseDirectory, "appsettings.json");
+            string original = File.ReadAllText(settings);
+            File.WriteAllText(settings, "{ \"iosdeploy\": { \"licensePath\": \"some.license\" } }");
+            (int ExitCode, string Out) refused;
+            try
+            {
+                refused = await IosDeploy("-b", ipa, "-t", "0");
+            }
+            finally
+            {
+                File.WriteAllText(settings, original);
+            }
 
+            var notInstalled = await IosDeploy("-e", "-1", App, "-t", "0");
             var install = await IosDeploy("-b", ipa, "-t", "0");
             var exists = await IosDeploy("-e", "-1", App, "-t", "0");
             var uninstall = await IosDeploy("-9", "-1", App, "-t", "0");
             var gone = await IosDeploy("-e", "-1", App, "-t", "0");
 
+            Assert.Equal(-2, refused.ExitCode);
+            Assert.Contains("some.license' does not exist.", refused.Out);
+            Assert.Equal(255, notInstalled.ExitCode);
             Assert.Equal(0, install.ExitCode);
             Assert.Equal(0, exists.ExitCode);
             Assert.Contains("true", exists.Out);
@@ -51,13 +67,15 @@ namespace XcuitRunner.Tests
         }
 
         /// <summary>
-        /// Runs the program as ios-deploy, which writes to the process console.
+        /// Runs the program as ios-deploy, which writes to the process console; returns both of its streams.
         /// </summary>
         private static async Task<(int ExitCode, string Out)> IosDeploy(params string[] args)
         {
             TextWriter previous = Console.Out;
+            TextWriter previousError = Console.Error;
             var output = new StringWriter();
             Console.SetOut(output);
+            Console.SetError(output);
             try
             {
                 var (exitCode, _, _) = await TestProgram.RunAsync("ios-deploy", args);
@@ -66,6 +84,7 @@ namespace XcuitRunner.Tests
             finally
             {
                 Console.SetOut(previous);
+                Console.SetError(previousError);
             }
         }
     }

@@ -112,7 +112,8 @@ namespace XcuitRunner.Stubs
         }
 
         /// <summary>
-        /// Exit codes: 0 success, 1 no device found, 255 when -e finds the app is not installed.
+        /// Exit codes: 0 success, 1 no device found, 255 when -e finds the app is not installed,
+        /// -2 when the license is refused.
         /// </summary>
         public int Execute(InvocationContext context, DeployOptions options)
         {
@@ -136,6 +137,15 @@ namespace XcuitRunner.Stubs
             int exitCode = 0;
             // Runs before any device work, so an unlicensed run fails before touching a device.
             licenseProvider.EnsureLicensed(Dalrilor.Primitives.ApplicationType.Desktop, Dalrilor.Primitives.DeviceType.iOS);
+            if (!licenseProvider.IsValid)
+            {
+                foreach (string error in licenseProvider.LicenseErrors)
+                {
+                    console.Error.WriteLine(error);
+                }
+
+                return (int)Dalrilor.Utilities.ExitCode.LicenseInvalid;
+            }
 
             TimeSpan timeout = this.DefaultTimeout;
 
