@@ -221,11 +221,15 @@ namespace XcuitRunner
             }
 
             FileInfo resolvedLicense;
-            // A license that cannot be resolved is not an error here; LicenseInformation is just
-            // left unregistered, and commands check on their own.
+            // A license that cannot be resolved is not an error here; the unlicensed
+            // LicenseInformation is registered instead, and gives a time-limited run.
             if (CommonOptions.ResolveLicense(this.console, fileSystem, System.Environment.GetEnvironmentVariables(), license, out resolvedLicense))
             {
                 services.AddSingleton<LicenseInformation>(new LicenseInformation(resolvedLicense.FullName));
+            }
+            else
+            {
+                services.AddSingleton(new LicenseInformation(Array.Empty<string>()));
             }
 
             // The driver subcommand always uses H.264 streaming, whether or not --h264 was given.

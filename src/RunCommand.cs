@@ -221,9 +221,11 @@ namespace XcuitRunner
             CancellationToken cancellationToken)
         {
             // Re-read by alias: the binder also gives testBundle and developerProfile the values of
-            // --testBundleId, --testBundlePlugin and --developerProfilePassword, whose names they begin.
+            // --testBundleId, --testBundlePlugin and --developerProfilePassword, whose names they
+            // begin, and leaves developerProfilePassword not null when -p is absent.
             testBundle = (string)context.ParseResult.ValueForOption("--testBundle");
             developerProfile = (FileInfo)context.ParseResult.ValueForOption("--developerProfile");
+            developerProfilePassword = (string)context.ParseResult.ValueForOption("--developerProfilePassword");
             IFileSystem fileSystem = host.Services.GetRequiredService<IFileSystem>();
             var packageFactory = host.Services.GetRequiredService<IpaPackageFactory>();
 
@@ -414,7 +416,7 @@ namespace XcuitRunner
                     // version must match exactly as text, so "11.6" does not match "11.6.0".
                     var version = availableVersions
                         .Where(v => v.StartsWith(appium + "-") && v.EndsWith("-xcode-" + xcode))
-                        .OrderByDescending(v => v)
+                        .OrderByDescending(v => v, StringComparer.Ordinal)
                         .FirstOrDefault();
 
                     if (string.IsNullOrEmpty(version))
@@ -569,6 +571,10 @@ namespace XcuitRunner
             // count of zero or less never runs anything and returns Success.
             for (int i = 0; i < count; i++)
             {
+                // Each run fills in the bundle path and id, so every iteration starts from the
+                // bundle the user gave.
+                options.TestBundlePath = string.IsNullOrEmpty(testBundle) ? null : testBundle;
+                options.TestBundleId = string.IsNullOrEmpty(testBundleId) ? null : testBundleId;
                 result = await runner.Run(host, options, loggerFactory, console).ConfigureAwait(false);
 
                 if (result != ExitCode.Success)

@@ -383,6 +383,8 @@ namespace XcuitRunner
         /// </returns>
         public virtual Task KillXcuiTest(string udid, string bundleIdentifier, CancellationToken cancellationToken)
         {
+            // The killed test is no longer the device's running test, so a later launch starts a new one.
+            this.XcuiTasks.Remove(udid);
             return this.DeviceProvider.KillProcessByBundleIdentifier(udid, bundleIdentifier, cancellationToken);
         }
 

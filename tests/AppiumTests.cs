@@ -15,7 +15,7 @@ namespace XcuitRunner.Tests
     /// </summary>
     public class AppiumTests : IDisposable
     {
-        private static readonly string[] Versions = { "0.94.0-xcode-11.6", "0.94.0-xcode-12.4", "1.0.0-xcode-12.4", "0.95.1-xcode-12.4" };
+        private static readonly string[] Versions = { "0.94.0-xcode-11.6", "0.94.0-xcode-12.4", "1.0.0-xcode-12.4", "0.95.1-xcode-12.4", "0.96.0-B-xcode-12.4", "0.96.0-a-xcode-12.4" };
 
         private readonly HttpListener listener = new HttpListener();
         private readonly DeviceFolder folder = new DeviceFolder();
@@ -48,6 +48,10 @@ namespace XcuitRunner.Tests
 
             Assert.Equal(expected, File.ReadAllBytes(Path.Combine(this.folder.Path, "WebDriverAgent-0.94.0-xcode-12.4.ipa")));
             Assert.DoesNotContain("Could not find a WebDriverAgent", error);
+
+            // Equal candidates are ordered ordinally, where "a" comes after "B".
+            await TestProgram.RunAsync("xcuitrunner", "run", "--appium", "0.96.0");
+            Assert.True(File.Exists(Path.Combine(this.folder.Path, "WebDriverAgent-0.96.0-a-xcode-12.4.ipa")));
         }
 
         [Fact]

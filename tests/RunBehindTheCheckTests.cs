@@ -76,6 +76,23 @@ namespace XcuitRunner.Tests
         }
 
         [Fact]
+        public async Task RunWithoutALicenseFileStartsTheTestOncePerIteration()
+        {
+            TestPackages.WriteDeveloperProfile("dev.developerprofile", TestPackages.Password, new TestProvisioning("All"));
+            File.WriteAllText("dev.developerprofile.password", TestPackages.Password + "\n");
+            TestPackages.WriteIpa("UITests.ipa", "com.example.UITests", new[] { "iPhoneOS" }, new[] { (0x0100000Cu, 0u) });
+
+            var bundle = await TestProgram.RunAsync("xcuitrunner", "run", "-t", "UITests.ipa", "-d", "dev.developerprofile", "-k", "devimg", "-nf", "-x", "-c", "2");
+            var preinstalled = await TestProgram.RunAsync("xcuitrunner", "run", "-tbi", "com.example.UITests", "-tbp", "TestsRunner", "-k", "devimg", "-nf", "-x", "-c", "2");
+
+            Assert.True(bundle.ExitCode == 0, bundle.Error);
+            Assert.Contains("No license found. The XCode UI Test Runner will stop after 5 minutes.", bundle.Out);
+            Assert.Contains("Running TestsRunner from com.example.UITests as process 1001", bundle.Out);
+            Assert.True(preinstalled.ExitCode == 0, preinstalled.Error);
+            Assert.Contains("Running TestsRunner from com.example.UITests as process 1003", preinstalled.Out);
+        }
+
+        [Fact]
         public async Task TheBuiltInWebDriverAgentIsForwardedAfterSpringBoardRestarts()
         {
             TestPackages.WriteDeveloperProfile("wda.developerprofile", TestPackages.Password, new TestProvisioning("WDA", TestPackages.TeamId + ".com.facebook.*"));

@@ -1,6 +1,6 @@
 // Stand-in for the Dalrilor licensing library. It holds no key of the license issuer, so a license
 // file can never be verified here and is always refused. With no license file at all, the program's
-// own unlicensed mode applies: valid for five minutes after EnsureLicensed.
+// own unlicensed mode applies: valid for five minutes after the first EnsureLicensed.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -72,11 +72,11 @@ namespace Dalrilor.Common.Licensing
         {
             this.errors.Clear();
             this.Current = null;
-            this.unlicensedSince = null;
 
             if (this.licensePaths.Length == 0)
             {
-                this.unlicensedSince = DateTimeOffset.UtcNow;
+                // The unlicensed period runs from the first check, so checking again does not extend it.
+                this.unlicensedSince ??= DateTimeOffset.UtcNow;
                 return;
             }
 
