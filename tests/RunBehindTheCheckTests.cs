@@ -175,8 +175,8 @@ namespace XcuitRunner.Tests
         };
 
         /// <summary>
-        /// Runs XcuitRunner.Run with the services that Program.ConfigureServices registers for `run`
-        /// and the unlicensed LicenseInformation.
+        /// Runs XcuitRunner.Run with the services that Program.ConfigureServices registers for `run`,
+        /// which without a licence file include the unlicensed LicenseInformation.
         /// </summary>
         private Task<ExitCode> RunBehindTheCheck(ProgramOptions options)
         {
@@ -186,7 +186,6 @@ namespace XcuitRunner.Tests
             {
                 services.AddSingleton<IConsole>(this.console);
                 new TestProgram(this.console).ConfigureServices(services, parseResult, new FileSystem(), new Stubs.Environment());
-                services.AddSingleton(new LicenseInformation(Array.Empty<string>()));
             }).Build();
 
             var license = host.Services.GetRequiredService<LicenseInformation>();
