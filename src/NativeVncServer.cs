@@ -44,9 +44,7 @@ namespace XcuitRunner
             }
 
             this.vncServerPort = configuration.Options.VncServerPort.Value;
-            // The VNC password is the device UDID, so any client must know which device it is
-            // connecting to.
-            this.Password = configuration.Device.Udid;
+            this.Password = configuration.VncPassword;
             this.loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
             this.webDriverAgentClient = webDriverAgentClient ?? throw new ArgumentNullException(nameof(webDriverAgentClient));
             // Keyboard and controller get their own loggers from the factory, so the factory must
@@ -75,7 +73,7 @@ namespace XcuitRunner
         public void Start()
         {
             // Can be called only once the constructor has wired the password handler, so every
-            // connection is checked against the UDID.
+            // connection is checked against the password.
             this.server.Start(this.EndPoint);
         }
 

@@ -24,6 +24,7 @@ namespace XcuitRunner
         private readonly IWebDriverAgentClient webDriverAgentClient;
         private readonly IVncFramebufferSource framebufferSource;
         private readonly Dalrilor.Devices.iOS.Managed.MuxerDevice device;
+        private readonly string password;
         private readonly ITcpServerFactory tcpServerFactory;
         private readonly VncSessionFactory vncSessionFactory;
 
@@ -52,6 +53,7 @@ namespace XcuitRunner
             }
 
             this.vncServerPort = configuration.Options.VncServerPort.Value;
+            this.password = configuration.VncPassword;
             this.loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
             this.webDriverAgentClient = webDriverAgentClient ?? throw new ArgumentNullException(nameof(webDriverAgentClient));
             this.framebufferSource = framebufferSource ?? throw new ArgumentNullException(nameof(framebufferSource));
@@ -116,7 +118,7 @@ namespace XcuitRunner
             while (!cancellationToken.IsCancellationRequested)
             {
                 Stream stream = await this.vncListener.AcceptTcpClientAsync().ConfigureAwait(false);
-                IVncSession vncSession = this.vncSessionFactory.Create(this.device, this.webDriverAgentClient, this.framebufferSource, this.loggerFactory);
+                IVncSession vncSession = this.vncSessionFactory.Create(this.device, this.password, this.webDriverAgentClient, this.framebufferSource, this.loggerFactory);
                 vncSession.Start(stream);
                 this.vncSessions.Add(vncSession);
 

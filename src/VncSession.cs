@@ -14,20 +14,23 @@ namespace XcuitRunner
     internal class VncSession : VncSessionBase
     {
         private readonly ILoggerFactory loggerFactory;
+        private readonly string password;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="VncSession"/> class.
         /// </summary>
         /// <param name="vncServerSession">The <see cref="IVncServerSession"/> which handles the low-level VNC communication.</param>
         /// <param name="device">The device to control.</param>
+        /// <param name="password">The password a client must give.</param>
         /// <param name="webDriverAgentClient">Provides access to a running WebDriverAgent server instance.</param>
         /// <param name="framebufferSource">Provides access to the framebuffer of the device.</param>
         /// <param name="logger">The logger to use when logging messages.</param>
         /// <param name="loggerFactory">The logger factory to use when creating loggers.</param>
-        public VncSession(IVncServerSession vncServerSession, MuxerDevice device, IWebDriverAgentClient webDriverAgentClient, IVncFramebufferSource framebufferSource, ILogger<VncSession> logger, ILoggerFactory loggerFactory)
+        public VncSession(IVncServerSession vncServerSession, MuxerDevice device, string password, IWebDriverAgentClient webDriverAgentClient, IVncFramebufferSource framebufferSource, ILogger<VncSession> logger, ILoggerFactory loggerFactory)
             : base(logger, vncServerSession)
         {
             this.Device = device ?? throw new ArgumentNullException(nameof(device));
+            this.password = password;
             this.WebDriverAgentClient = webDriverAgentClient ?? throw new ArgumentNullException(nameof(webDriverAgentClient));
             this.FramebufferSource = framebufferSource ?? throw new ArgumentNullException(nameof(framebufferSource));
             this.loggerFactory = loggerFactory ?? throw new ArgumentNullException(nameof(loggerFactory));
@@ -57,7 +60,7 @@ namespace XcuitRunner
         {
             this.Logger.LogInformation($"Attempting to authenticate as device {Device.Udid}");
 
-            if (!e.Accept(Device.Udid.ToCharArray()))
+            if (!e.Accept(this.password.ToCharArray()))
             {
                 this.Logger.LogWarning($"Failed to authenticate as device {Device.Udid}");
                 return null;

@@ -17,13 +17,14 @@ namespace XcuitRunner
         /// Creates a new instance of the <see cref="IVncSession"/> class.
         /// </summary>
         /// <param name="device">The device to control.</param>
+        /// <param name="password">The password a client must give.</param>
         /// <param name="webDriverAgentClient">Provides access to a running WebDriverAgent instance.</param>
         /// <param name="framebufferSource">Provides access to the framebuffer of the device.</param>
         /// <param name="loggerFactory">Provides the logger to use to log VNC events.</param>
         /// <returns>
         /// The newly created <see cref="IVncSession"/>.
         /// </returns>
-        public virtual IVncSession Create(MuxerDevice device, IWebDriverAgentClient webDriverAgentClient, IVncFramebufferSource framebufferSource, ILoggerFactory loggerFactory)
+        public virtual IVncSession Create(MuxerDevice device, string password, IWebDriverAgentClient webDriverAgentClient, IVncFramebufferSource framebufferSource, ILoggerFactory loggerFactory)
         {
             _ = device ?? throw new ArgumentNullException(nameof(device));
             _ = webDriverAgentClient ?? throw new ArgumentNullException(nameof(webDriverAgentClient));
@@ -37,7 +38,7 @@ namespace XcuitRunner
             vncSession.Encoders.Clear();
             vncSession.Encoders.Add(new TightEncoder(vncSession) { Compression = TightCompression.JpegOnly });
 
-            return new VncSession(vncSession, device, webDriverAgentClient, framebufferSource, loggerFactory.CreateLogger<VncSession>(), loggerFactory);
+            return new VncSession(vncSession, device, password, webDriverAgentClient, framebufferSource, loggerFactory.CreateLogger<VncSession>(), loggerFactory);
         }
     }
 }

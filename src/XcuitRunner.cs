@@ -438,9 +438,7 @@ namespace XcuitRunner
                     vncServer.Start();
 
                     console.Out.WriteLine($"The VNC server is ready at tcp://localhost:{vncServer.EndPoint.Port}");
-                    // The VNC password is the device UDID, so anyone who knows the UDID can open
-                    // the session.
-                    console.Out.WriteLine($"The password for the VNC server is {options.Udid}.");
+                    console.Out.WriteLine($"The password for the VNC server is {this.configuration.VncPassword}.");
                     console.Out.WriteLine();
                 }
 

@@ -1,3 +1,4 @@
+using System.Security.Cryptography;
 using Dalrilor.Devices.iOS.Managed;
 
 namespace XcuitRunner
@@ -15,5 +16,10 @@ namespace XcuitRunner
         public MuxerDevice Device { get; set; }
 
         public string DeviceName { get; set; }
+
+        /// <summary>
+        /// The password of this run's VNC server: eight random characters, as VNC reads no more.
+        /// </summary>
+        public string VncPassword { get; } = RandomNumberGenerator.GetString("abcdefghijkmnpqrstuvwxyz23456789", 8);
     }
 }

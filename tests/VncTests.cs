@@ -55,11 +55,11 @@ namespace XcuitRunner.Tests
             using ServiceProvider provider = await StartVncServer(DeviceFolder.Udid, args.Concat(new[] { "--vncPort", port.ToString() }).ToArray());
             Assert.Equal(port, provider.GetRequiredService<IVncServer>().EndPoint.Port);
 
-            var (refused, refusal) = Connect(port, "wrong-password");
+            var (refused, refusal) = Connect(port, DeviceFolder.Udid);
             Assert.Equal(1u, refusal);
             Assert.Equal("Authentication failed", Encoding.ASCII.GetString(Read(refused, (int)BinaryPrimitives.ReadUInt32BigEndian(Read(refused, 4)))));
 
-            var (stream, result) = Connect(port, DeviceFolder.Udid);
+            var (stream, result) = Connect(port, provider.GetRequiredService<XcuitrunnerConfiguration>().VncPassword);
             Assert.Equal(0u, result);
             stream.WriteByte(1);
             byte[] serverInit = Read(stream, 24);
