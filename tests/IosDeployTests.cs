@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.IO.Compression;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -31,6 +32,11 @@ namespace XcuitRunner.Tests
 
             var notInstalled = await IosDeploy("-e", "-1", App, "-t", "0");
             var install = await IosDeploy("-b", ipa, "-t", "0");
+            string signed = Path.Combine(folder.Path, "signed.ipa");
+            TestPackages.WriteIpa(signed, App, new[] { "iPhoneOS" }, new[] { (0x0100000cu, 0u) }, "<plist><dict><key>application-identifier</key><string>X.com.example.app</string></dict></plist>");
+            ZipFile.ExtractToDirectory(signed, folder.Path);
+            var replace = await IosDeploy("-b", Path.Combine(folder.Path, "Payload", "Tests.app"), "-t", "0");
+            string replaced = (string)folder.ReadDevice()["Apps"][0]["ApplicationIdentifier"];
             var exists = await IosDeploy("-e", "-1", App, "-t", "0");
             var uninstall = await IosDeploy("-9", "-1", App, "-t", "0");
             var gone = await IosDeploy("-e", "-1", App, "-t", "0");
@@ -39,6 +45,8 @@ namespace XcuitRunner.Tests
             Assert.Contains("some.license' does not exist.", refused.Out);
             Assert.Equal(255, notInstalled.ExitCode);
             Assert.Equal(0, install.ExitCode);
+            Assert.Equal(0, replace.ExitCode);
+            Assert.Equal("X.com.example.app", replaced);
             Assert.Equal(0, exists.ExitCode);
             Assert.Contains("true", exists.Out);
             Assert.Equal(0, uninstall.ExitCode);

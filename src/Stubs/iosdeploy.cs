@@ -319,8 +319,6 @@ namespace XcuitRunner.Stubs
             using (ApplicationInstaller proxy = new ApplicationInstaller(managedContext, udid))
             {
                 byte[] entitlementsData = null;
-                // Stays empty for an .app directory, because only the package path sets the app
-                // id.
                 string appId = string.Empty;
 
                 if (File.Exists(appPath))
@@ -347,6 +345,7 @@ namespace XcuitRunner.Stubs
 
                         var plist = new CoreFoundationPropertyList(infoPlistStream, true);
                         string executableName = plist.BundleExecutable;
+                        appId = plist.BundleIdentifier;
 
                         using (var machObjectStream = File.OpenRead(Path.Combine(appPath, executableName)))
                         {
