@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Threading.Tasks;
+using Dalrilor.Utilities;
 using Xunit;
 
 namespace XcuitRunner.Tests
@@ -62,6 +64,10 @@ namespace XcuitRunner.Tests
             Assert.Equal(0, clean.ExitCode);
             Assert.Contains("does not implement clean", clean.Out);
 
+            var repeated = await TestProgram.RunAsync("xcodebuild", "clean", "A=1", "A=2");
+            Assert.Equal(1, repeated.ExitCode);
+            Assert.Contains("The setting A is given more than once.", repeated.Error);
+
             var noDestination = await TestProgram.RunAsync("xcodebuild", "build-for-testing", "test-without-building");
             Assert.Equal(-1, noDestination.ExitCode);
             Assert.Contains("You did not specify any destination", noDestination.Error);
@@ -73,6 +79,21 @@ namespace XcuitRunner.Tests
             var unknown = await TestProgram.RunAsync("xcodebuild", "-scheme", "WebDriverAgentRunner");
             Assert.Equal(-1, unknown.ExitCode);
             Assert.Contains("An invalid command was specified", unknown.Error);
+
+            using var folder = new DeviceFolder();
+            Environment.SetEnvironmentVariable(CommonOptions.DeveloperProfilePasswordEnvironmentVariable, "password");
+            Environment.SetEnvironmentVariable(CommonOptions.DevelperDiskPathEnvironmentVariable, folder.Path);
+            try
+            {
+                var noProfile = await TestProgram.RunAsync("xcodebuild", "build-for-testing", "test-without-building", "-destination", "id=" + DeviceFolder.Udid);
+                Assert.Equal((int)ExitCode.NotSupported, noProfile.ExitCode);
+                Assert.Contains("The path to the developer profile is missing", noProfile.Error);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable(CommonOptions.DeveloperProfilePasswordEnvironmentVariable, null);
+                Environment.SetEnvironmentVariable(CommonOptions.DevelperDiskPathEnvironmentVariable, null);
+            }
         }
     }
 }

@@ -57,9 +57,11 @@ namespace XcuitRunner.Stubs
                         var index = t.Value.IndexOf('=');
                         if (index > 0)
                         {
-                            // Dictionary.Add throws on a repeated key, so passing the same setting
-                            // twice fails the parse.
-                            dictionary.Add(t.Value[..index], t.Value[(index + 1)..]);
+                            // Passing the same setting twice fails the parse.
+                            if (!dictionary.TryAdd(t.Value[..index], t.Value[(index + 1)..]))
+                            {
+                                result.ErrorMessage = $"The setting {t.Value[..index]} is given more than once.";
+                            }
                         }
                     }
 
