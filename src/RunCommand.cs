@@ -587,9 +587,8 @@ namespace XcuitRunner
         }
 
         /// <summary>
-        /// Each entry must contain exactly one "="; "A=B=C" and "A=" are both rejected. A repeated
-        /// key throws from Dictionary.Add instead of returning false. On failure the dictionary
-        /// holds the entries parsed so far.
+        /// Each entry must contain exactly one "="; "A=B=C", "A=" and a repeated key are all
+        /// rejected. On failure the dictionary holds the entries parsed so far.
         /// </summary>
         private bool TryParseKeyValueArguments(IEnumerable<string> values, out Dictionary<string, object> dictionary)
         {
@@ -604,7 +603,10 @@ namespace XcuitRunner
                     return false;
                 }
 
-                dictionary.Add(keyvalue[0], keyvalue[1]);
+                if (!dictionary.TryAdd(keyvalue[0], keyvalue[1]))
+                {
+                    return false;
+                }
             }
 
             return true;

@@ -373,10 +373,8 @@ namespace XcuitRunner
                 console.Out.WriteLine($" - done. Took {(int)timer.Elapsed.TotalSeconds}s");
                 console.Out.WriteLine();
 
-                // The stopwatch is not reset, so the running request time below adds to the launch
-                // time already measured.
                 startTime = DateTimeOffset.Now;
-                timer.Start();
+                timer.Restart();
 
                 if (isWebDriverAgent)
                 {
@@ -448,11 +446,12 @@ namespace XcuitRunner
                 deviceDisconnected = false;
                 closing = new ManualResetEvent(false);
 
-                // The listener gets its own muxer client and is never awaited, so the run
-                // continues while it watches for detach events; only a detach whose DeviceID
-                // matches the target device sets deviceDisconnected and signals closing, and any
-                // other device's detach leaves it listening.
-                installer.DeviceProvider.ManagedContext.CreateMuxerDeviceClient().Listen(
+                // The listener gets its own muxer client, released when the run ends, and is never
+                // awaited, so the run continues while it watches for detach events; only a detach
+                // whose DeviceID matches the target device sets deviceDisconnected and signals
+                // closing, and any other device's detach leaves it listening.
+                using IMuxerDeviceClient detachListener = installer.DeviceProvider.ManagedContext.CreateMuxerDeviceClient();
+                detachListener.Listen(
                     message =>
                     {
                         return MuxerListenAction.Continue;
@@ -525,7 +524,7 @@ namespace XcuitRunner
                 }
                 else
                 {
-                    timer.Start();
+                    timer.Restart();
                     startTime = DateTimeOffset.Now;
 
                     console.Out.WriteLine("Stopping the Xcode UI Test");
