@@ -43,7 +43,7 @@ namespace XcuitRunner.Tests
             {
                 [CommonOptions.DeveloperProfilePathEnvironmentVariable] = Path.GetFullPath("wda.developerprofile"),
                 [CommonOptions.DeveloperProfilePasswordEnvironmentVariable] = TestPackages.Password,
-                [CommonOptions.DevelperDiskPathEnvironmentVariable] = Path.GetFullPath("devimg"),
+                [CommonOptions.DeveloperDiskPathEnvironmentVariable] = Path.GetFullPath("devimg"),
             };
 
             try

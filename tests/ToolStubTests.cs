@@ -82,7 +82,7 @@ namespace XcuitRunner.Tests
 
             using var folder = new DeviceFolder();
             Environment.SetEnvironmentVariable(CommonOptions.DeveloperProfilePasswordEnvironmentVariable, "password");
-            Environment.SetEnvironmentVariable(CommonOptions.DevelperDiskPathEnvironmentVariable, folder.Path);
+            Environment.SetEnvironmentVariable(CommonOptions.DeveloperDiskPathEnvironmentVariable, folder.Path);
             try
             {
                 var noProfile = await TestProgram.RunAsync("xcodebuild", "build-for-testing", "test-without-building", "-destination", "id=" + DeviceFolder.Udid);
@@ -92,7 +92,7 @@ namespace XcuitRunner.Tests
             finally
             {
                 Environment.SetEnvironmentVariable(CommonOptions.DeveloperProfilePasswordEnvironmentVariable, null);
-                Environment.SetEnvironmentVariable(CommonOptions.DevelperDiskPathEnvironmentVariable, null);
+                Environment.SetEnvironmentVariable(CommonOptions.DeveloperDiskPathEnvironmentVariable, null);
             }
         }
     }

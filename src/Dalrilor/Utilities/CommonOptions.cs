@@ -22,7 +22,7 @@ namespace Dalrilor.Utilities
     internal static class CommonOptions
     {
         public const string LicensePathEnvironmentVariable = "LICENSE_PATH";
-        public const string DevelperDiskPathEnvironmentVariable = "DEVELOPER_DISK_PATH";
+        public const string DeveloperDiskPathEnvironmentVariable = "DEVELOPER_DISK_PATH";
         public const string DeveloperProfilePathEnvironmentVariable = "DEVELOPER_PROFILE_PATH";
         public const string DeveloperProfilePasswordEnvironmentVariable = "DEVELOPER_PROFILE_PASSWORD";
         public const string DeveloperProfilePasswordPathEnvironmentVariable = "DEVELOPER_PROFILE_PASSWORD_PATH";
@@ -261,9 +261,9 @@ namespace Dalrilor.Utilities
                 throw new ArgumentNullException(nameof(fileSystem));
             }
 
-            if (environment.Contains(DevelperDiskPathEnvironmentVariable))
+            if (environment.Contains(DeveloperDiskPathEnvironmentVariable))
             {
-                developerDiskDirectory = new DirectoryInfo((string)environment[DevelperDiskPathEnvironmentVariable]);
+                developerDiskDirectory = new DirectoryInfo((string)environment[DeveloperDiskPathEnvironmentVariable]);
                 return true;
             }
 
