@@ -60,8 +60,8 @@ namespace XcuitRunner
                     return Carthage(args);
                 case "xcode-select":
                     return Xcodeselect(args);
-                case  "xcrun":
-                    return Xcrun( args);
+                case "xcrun":
+                    return Xcrun(args);
                 case "xcodebuild":
                     return Xcodebuild(args);
                 case "clang":
@@ -86,9 +86,9 @@ namespace XcuitRunner
                 case "carthage":
                     return "Carthage stub";
                 case "xcode-select":
-                    return $"xcode-select stub";
+                    return "xcode-select stub";
                 case "xcrun":
-                    return $"xcrun stub";
+                    return "xcrun stub";
                 case "xcodebuild":
                     return "xcodebuild stub";
                 case "clang":
@@ -115,8 +115,8 @@ namespace XcuitRunner
 
         public virtual Task<int> Xcodeselect(string[] args)
         {
-            var xcodebuild = new Stubs.Xcodeselect();
-            return xcodebuild.Run(args, this.console);
+            var xcodeselect = new Stubs.Xcodeselect();
+            return xcodeselect.Run(args, this.console);
         }
 
         public virtual Task<int> Xcrun(string[] args)
