@@ -387,7 +387,7 @@ namespace XcuitRunner
                     // Polls port 8100 on the device every 100 ms; the delay runs before the check
                     // against the 60 second limit, so the timeout is raised only after at least 60
                     // seconds of polling.
-                    while (!await installer.DeviceProvider.IsPortOpen(options.Udid, 8100, cancellationToken).ConfigureAwait(false))
+                    while (!await installer.DeviceProvider.IsPortOpen(options.Udid, WebDriverAgentInstaller.WebDriverAgentPort, cancellationToken).ConfigureAwait(false))
                     {
                         await Task.Delay(TimeSpan.FromMilliseconds(100), cancellationToken).ConfigureAwait(false);
 
@@ -409,7 +409,7 @@ namespace XcuitRunner
                     {
                         // Maps device port 8100 to options.ForwardPort on the host; the printed
                         // URL uses the endpoint returned here, not the requested port.
-                        IPEndPoint portForwardingEndpoint = installer.DeviceProvider.StartPortForwarding(this.configuration.Device, 8100, options.ForwardPort);
+                        IPEndPoint portForwardingEndpoint = installer.DeviceProvider.StartPortForwarding(this.configuration.Device, WebDriverAgentInstaller.WebDriverAgentPort, options.ForwardPort);
 
                         console.Out.WriteLine($"The WebDriverAgent session is ready at http://{portForwardingEndpoint.Address}:{portForwardingEndpoint.Port}/session/{sessionId}");
                         console.Out.WriteLine();

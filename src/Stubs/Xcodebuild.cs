@@ -231,7 +231,7 @@ namespace XcuitRunner.Stubs
                 // A missing profile path stops the run, like the missing password and disk image.
                 if (options.DeveloperProfilePath == null)
                 {
-                    console.Error.WriteLine($"The path to the developer profile is missing. Please set the DEVELOPER_PROFILE_PATH environment variable, or save your developer profile at {Path.Combine(CommonOptions.GetConfigurationDirectory(), "dalrilor.developerprofile")}.");
+                    console.Error.WriteLine($"The path to the developer profile is missing. Please set the DEVELOPER_PROFILE_PATH environment variable, or save your developer profile at {Path.Combine(CommonOptions.GetConfigurationDirectory(), CommonOptions.DefaultDeveloperProfileName)}.");
                     resultCode = ExitCode.NotSupported;
                 }
 
@@ -243,7 +243,7 @@ namespace XcuitRunner.Stubs
 
                 if (options.DeveloperDiskDir == null)
                 {
-                    console.Error.WriteLine($"The path to the developer disk image directory is missing. Please set the DEVELOPER_DISK_PATH environment variable, or save your developer disk images at {Path.Combine(CommonOptions.GetConfigurationDirectory(), "devimg")}).");
+                    console.Error.WriteLine($"The path to the developer disk image directory is missing. Please set the DEVELOPER_DISK_PATH environment variable, or save your developer disk images at {Path.Combine(CommonOptions.GetConfigurationDirectory(), CommonOptions.DefaultDeveloperDiskName)}).");
                     resultCode = ExitCode.NotSupported;
                 }
 
