@@ -1,11 +1,11 @@
 using Dalrilor.iOS.ScreenMirror;
 using Dalrilor.Utilities;
 using System;
+using System.CommandLine;
 using System.CommandLine.IO;
 using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using Console = System.CommandLine.IConsole;
 
 namespace XcuitRunner
 {
@@ -16,14 +16,14 @@ namespace XcuitRunner
     {
         private readonly IValeriaActivator activator;
 
-        private readonly Console console;
+        private readonly IConsole console;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="ValeriaDriverInstaller"/> class.
         /// </summary>
         /// <param name="console">Provides access to the standard console.</param>
         /// <param name="activator">Provides methods to manage the valeria driver.</param>
-        public ValeriaDriverInstaller(Console console, IValeriaActivator activator)
+        public ValeriaDriverInstaller(IConsole console, IValeriaActivator activator)
         {
             this.activator = activator ?? throw new ArgumentNullException(nameof(activator));
             this.console = console ?? throw new ArgumentNullException(nameof(console));

@@ -11,12 +11,12 @@ using Dalrilor.Primitives;
 using Dalrilor.Vnc.iOS;
 using System;
 using System.Collections.Generic;
+using System.CommandLine;
 using System.CommandLine.IO;
 using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Console = System.CommandLine.IConsole;
 
 namespace XcuitRunner
 {
@@ -31,7 +31,7 @@ namespace XcuitRunner
         public const int WebDriverAgentPort = 8100;
         private readonly ILogger logger;
         private readonly XcuitrunnerConfiguration xcuitrunnerConfiguration;
-        private readonly Console console;
+        private readonly IConsole console;
 
         /// <summary>
         /// <para>
@@ -48,7 +48,7 @@ namespace XcuitRunner
         /// <summary>
         /// Initializes a new instance of the <see cref="WebDriverAgentInstaller"/> class.
         /// </summary>
-        public WebDriverAgentInstaller(IWebDriverAgentBuilder webDriverAgentBuilder, LicenseInformation license, IDeviceProvider deviceProvider, ITestBundleCache testServerCache, XcuitrunnerConfiguration xcuitrunnerConfiguration, Console console, ILogger<WebDriverAgentInstaller> logger)
+        public WebDriverAgentInstaller(IWebDriverAgentBuilder webDriverAgentBuilder, LicenseInformation license, IDeviceProvider deviceProvider, ITestBundleCache testServerCache, XcuitrunnerConfiguration xcuitrunnerConfiguration, IConsole console, ILogger<WebDriverAgentInstaller> logger)
         {
             this.WebDriverAgentBuilder = webDriverAgentBuilder ?? throw new ArgumentNullException(nameof(webDriverAgentBuilder));
             this.License = license ?? throw new ArgumentNullException(nameof(license));
