@@ -101,8 +101,8 @@ namespace XcuitRunner
 
             // Shrinking a 1170-pixel-wide screen to 585 gives a factor of 0.5; touch coordinates
             // are later divided by it to map back.
-            this.horizontalScaleFactor = (float)width / (float)this.originalFramebuffer.Width;
-            this.verticalScaleFactor = (float)height / (float)this.originalFramebuffer.Height;
+            this.horizontalScaleFactor = (float)width / this.originalFramebuffer.Width;
+            this.verticalScaleFactor = (float)height / this.originalFramebuffer.Height;
 
             return ExtendedDesktopSizeStatus.Success;
         }

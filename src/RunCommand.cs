@@ -170,8 +170,8 @@ namespace XcuitRunner
             bool verbose,
             bool vnc,
             int? vncPort,
-            System.Collections.Generic.List<string> configuration,
-            System.Collections.Generic.List<string> environment,
+            List<string> configuration,
+            List<string> environment,
             string appData,
             bool exit,
             int? count,
@@ -234,7 +234,6 @@ namespace XcuitRunner
             developerProfile = CommonOptions.ResolveDeveloperProfile(fileSystem, Environment.GetEnvironmentVariables(), developerProfile);
             developerProfilePassword = CommonOptions.ResolveDeveloperProfilePassword(fileSystem, Environment.GetEnvironmentVariables(), developerProfilePassword, developerProfile);
 
-            var forwardPort = forward;
             var loggerFactory = GetLogger(host);
 
             bool error = false;
@@ -278,7 +277,7 @@ namespace XcuitRunner
                         error = true;
                     }
 
-                    var managedContext = host.Services.GetRequiredService<Dalrilor.Devices.iOS.Managed.IManagedContext>();
+                    var managedContext = host.Services.GetRequiredService<IManagedContext>();
 
                     if (!string.IsNullOrEmpty(udid))
                     {
@@ -538,7 +537,7 @@ namespace XcuitRunner
                 TestBundlePath = string.IsNullOrEmpty(testBundle) ? null : testBundle,
                 TestBundleId = string.IsNullOrEmpty(testBundleId) ? null : testBundleId,
                 TestBundlePlugin = string.IsNullOrEmpty(testBundlePlugin) ? null : testBundlePlugin,
-                ForwardPort = forwardPort,
+                ForwardPort = forward,
                 ShouldForward = shouldForward,
                 CustomConfiguration = customConfiguration,
                 CustomEnvironment = customEnvironment,

@@ -412,7 +412,7 @@ namespace XcuitRunner.Stubs
 
             Stopwatch stopwatch = Stopwatch.StartNew();
 
-            IEnumerable<MuxerDevice> devices = (new List<MuxerDevice>()).AsEnumerable();
+            IEnumerable<MuxerDevice> devices;
 
             do
             {
