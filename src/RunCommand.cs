@@ -534,8 +534,6 @@ namespace XcuitRunner
                 DeveloperProfilePassword = developerProfilePassword,
                 License = licensePath,
                 DeveloperDiskDir = developerDiskDirectory,
-                TestBundlePath = string.IsNullOrEmpty(testBundle) ? null : testBundle,
-                TestBundleId = string.IsNullOrEmpty(testBundleId) ? null : testBundleId,
                 TestBundlePlugin = string.IsNullOrEmpty(testBundlePlugin) ? null : testBundlePlugin,
                 ForwardPort = forward,
                 ShouldForward = shouldForward,
